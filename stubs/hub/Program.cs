@@ -69,9 +69,9 @@ namespace BelbeRio.HubStandIn
                 }
                 catch (Exception ex)
                 {
+                    // The agent may have gone away in the middle of the answer.
                     Console.WriteLine("error: " + ex.Message);
-                    ctx.Response.StatusCode = 500;
-                    ctx.Response.Close();
+                    ctx.Response.Abort();
                 }
             }
         }
