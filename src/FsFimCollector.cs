@@ -16,6 +16,7 @@ namespace BelbeRio.Agent.Legacy
         private const int MaxFiles = 500;
         internal static DateTime NextPassUtc = DateTime.MinValue;
         private static Dictionary<string, FileHash> _previous;
+        private static string _previousPaths;
         private static string _lastJson = "[]";
         private static int _lastFileCount;
 
@@ -27,16 +28,18 @@ namespace BelbeRio.Agent.Legacy
 
         /// <summary>
         /// At most one pass a minute; between passes the latest comparison is reported again. The
-        /// first pass only sets the baseline and reports "[]".
+        /// first pass, and each pass whose folders differ from the previous pass's, only sets the
+        /// baseline and reports "[]".
         /// </summary>
         public static void ApplyTo(Dictionary<string, string> inventory)
         {
             if (DateTime.UtcNow >= NextPassUtc)
             {
                 NextPassUtc = DateTime.UtcNow.AddMinutes(1);
+                var paths = string.Join(";", FileServerAgentConfig.FimPaths);
                 var current = HashFiles();
                 var changes = new List<object>();
-                if (_previous != null)
+                if (paths == _previousPaths)
                 {
                     foreach (var e in current)
                     {
@@ -50,6 +53,7 @@ namespace BelbeRio.Agent.Legacy
                         changes.Add(Row(e.Key, "deleted", e.Value));
                 }
                 _previous = current;
+                _previousPaths = paths;
                 _lastJson = JsonConvert.SerializeObject(changes);
                 _lastFileCount = current.Count;
             }

@@ -116,10 +116,15 @@ namespace BelbeRio.Agent.Legacy.Tests
             File.WriteAllText(kept, "same");
             File.WriteAllText(changed, "v1");
             File.WriteAllText(removed, "gone");
-            FileServerAgentConfig.Apply(new Dictionary<string, string> { ["fsFimPaths"] = root });
             var inventory = new Dictionary<string, string>();
+            FileServerAgentConfig.Apply(new Dictionary<string, string> { ["fsFimPaths"] = "" });
             FsFimCollector.NextPassUtc = DateTime.MinValue;
             FsFimCollector.ApplyTo(inventory);
+            // A pass over newly watched folders only sets the baseline.
+            FileServerAgentConfig.Apply(new Dictionary<string, string> { ["fsFimPaths"] = root });
+            FsFimCollector.NextPassUtc = DateTime.MinValue;
+            FsFimCollector.ApplyTo(inventory);
+            Assert.Equal("[]", inventory["fsFimJson"]);
 
             File.WriteAllText(changed, "v2");
             File.Delete(removed);
