@@ -56,20 +56,16 @@ namespace BelbeRio.Agent.Legacy
         }
 
         /// <summary>
-        /// Runs the query and hands each object to row, disposing it after. False when the query
-        /// failed.
+        /// Runs the query through FileServerShareCollector.Query and hands each object to row,
+        /// disposing it after. False when the query failed.
         /// </summary>
         internal static bool Read(string wql, Action<ManagementObject> row)
         {
             try
             {
-                using (var searcher = new ManagementObjectSearcher(wql))
-                using (var results = searcher.Get())
-                {
-                    foreach (ManagementObject mo in results)
-                        using (mo)
-                            row(mo);
-                }
+                foreach (var mo in FileServerShareCollector.Query(wql))
+                    using (mo)
+                        row(mo);
                 return true;
             }
             catch

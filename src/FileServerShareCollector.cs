@@ -805,7 +805,7 @@ namespace BelbeRio.Agent.Legacy
             return false;
         }
 
-        private static IEnumerable<ManagementObject> Query(string wql)
+        internal static IEnumerable<ManagementObject> Query(string wql)
         {
             // Results are copied into a list so the searcher and collection can be disposed here.
             // Each caller must dispose every object, as the loops do in their finally blocks.
