@@ -75,15 +75,16 @@ namespace BelbeRio.Agent.Legacy
                 });
             }
 
-            metrics["fsShareCount"] = _last.ShareCount.ToString();
-            metrics["fsSessionCount"] = _last.SessionCount.ToString();
-            metrics["fsRiskyShareCount"] = _last.RiskyCount.ToString();
-            metrics["fsDiskCriticalCount"] = _last.DiskCriticalCount.ToString();
-            metrics["fsStaleFileCount"] = _last.StaleFileCount.ToString();
-            metrics["fsStaleBytes"] = _last.StaleBytes.ToString();
-            metrics["fsShadowCount"] = _last.ShadowCount.ToString();
-            metrics["fsPiiHitCount"] = _last.PiiHitCount.ToString();
-            metrics["fsDlpHitCount"] = _last.DlpHitCount.ToString();
+            var snap = _last;
+            metrics["fsShareCount"] = snap.ShareCount.ToString();
+            metrics["fsSessionCount"] = snap.SessionCount.ToString();
+            metrics["fsRiskyShareCount"] = snap.RiskyCount.ToString();
+            metrics["fsDiskCriticalCount"] = snap.DiskCriticalCount.ToString();
+            metrics["fsStaleFileCount"] = snap.StaleFileCount.ToString();
+            metrics["fsStaleBytes"] = snap.StaleBytes.ToString();
+            metrics["fsShadowCount"] = snap.ShadowCount.ToString();
+            metrics["fsPiiHitCount"] = snap.PiiHitCount.ToString();
+            metrics["fsDlpHitCount"] = snap.DlpHitCount.ToString();
             metrics["fsDiscoveryEnabled"] = FileServerAgentConfig.DiscoveryEnabled ? "1" : "0";
             metrics["fsDiscoveryIntervalMinutes"] = FileServerAgentConfig.DiscoveryIntervalMinutes.ToString();
             metrics["fsAutoEnableObjectAuditing"] = FileServerAgentConfig.AutoEnableObjectAuditing ? "1" : "0";
@@ -95,26 +96,26 @@ namespace BelbeRio.Agent.Legacy
             if (!String.IsNullOrWhiteSpace(FsObjectAuditingEnforcer.LastStatus))
                 metrics["fsObjectAuditingStatus"] = FsObjectAuditingEnforcer.LastStatus;
             metrics["agentChannel"] = "legacy-2008";
-            if (!String.IsNullOrEmpty(_last.SharesJson))
-                inventory["fsSharesJson"] = _last.SharesJson;
-            if (!String.IsNullOrEmpty(_last.DisksJson))
-                inventory["fsDisksJson"] = _last.DisksJson;
-            if (!String.IsNullOrEmpty(_last.AclJson))
-                inventory["fsAclSummaryJson"] = _last.AclJson;
-            if (!String.IsNullOrEmpty(_last.ShadowsJson))
-                inventory["fsShadowsJson"] = _last.ShadowsJson;
-            if (!String.IsNullOrEmpty(_last.SessionsJson))
-                inventory["fsSessionsJson"] = _last.SessionsJson;
-            if (!String.IsNullOrEmpty(_last.DiscoveryJson))
-                inventory["fsDiscoveryJson"] = _last.DiscoveryJson;
-            if (!String.IsNullOrEmpty(_last.StaleFilesJson))
-                inventory["fsStaleFilesJson"] = _last.StaleFilesJson;
+            if (!String.IsNullOrEmpty(snap.SharesJson))
+                inventory["fsSharesJson"] = snap.SharesJson;
+            if (!String.IsNullOrEmpty(snap.DisksJson))
+                inventory["fsDisksJson"] = snap.DisksJson;
+            if (!String.IsNullOrEmpty(snap.AclJson))
+                inventory["fsAclSummaryJson"] = snap.AclJson;
+            if (!String.IsNullOrEmpty(snap.ShadowsJson))
+                inventory["fsShadowsJson"] = snap.ShadowsJson;
+            if (!String.IsNullOrEmpty(snap.SessionsJson))
+                inventory["fsSessionsJson"] = snap.SessionsJson;
+            if (!String.IsNullOrEmpty(snap.DiscoveryJson))
+                inventory["fsDiscoveryJson"] = snap.DiscoveryJson;
+            if (!String.IsNullOrEmpty(snap.StaleFilesJson))
+                inventory["fsStaleFilesJson"] = snap.StaleFilesJson;
             // The growth JSON is read from the field that UpdateGrowthSample sets, not from the
             // snapshot, so it is always written. It is "[]" until the first sample.
             inventory["fsGrowthJson"] = _growthJson;
             // This is an empty string until the first collection finishes, because Snapshot.Empty
             // carries "".
-            inventory["fsCollectedAtUtc"] = _last.CollectedAtUtc;
+            inventory["fsCollectedAtUtc"] = snap.CollectedAtUtc;
             inventory["agentChannel"] = "legacy-2008";
             FsFimCollector.ApplyTo(inventory);
         }

@@ -131,7 +131,8 @@ namespace BelbeRio.Agent.Legacy
                             searcher.PropertiesToLoad.Add("dnsHostName");
                             searcher.PropertiesToLoad.Add("distinguishedName");
 
-                            foreach (SearchResult hit in searcher.FindAll())
+                            using (var hits = searcher.FindAll())
+                            foreach (SearchResult hit in hits)
                             {
                                 if (ct.IsCancellationRequested)
                                     break;
@@ -153,7 +154,8 @@ namespace BelbeRio.Agent.Legacy
                             searcher.PropertiesToLoad.Add("dNSHostName");
                             searcher.PropertiesToLoad.Add("name");
 
-                            foreach (SearchResult hit in searcher.FindAll())
+                            using (var hits = searcher.FindAll())
+                            foreach (SearchResult hit in hits)
                             {
                                 if (ct.IsCancellationRequested)
                                     break;

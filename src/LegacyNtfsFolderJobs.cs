@@ -222,8 +222,9 @@ namespace BelbeRio.Agent.Legacy
         }
 
         /// <summary>
-        /// Matches on the full name ignoring case, then on the part after the last "\", then on the
-        /// resolved SID. Example: "DOMAIN\bob" matches "bob", and so does "OTHER\bob".
+        /// Matches on the full name ignoring case, then, when either name has no domain part, on
+        /// the part after the last "\", then on the resolved SID. Example: "DOMAIN\bob" matches
+        /// "bob", but not "OTHER\bob".
         /// </summary>
         private static bool IdentityMatches(string ruleId, string target)
         {
@@ -234,7 +235,8 @@ namespace BelbeRio.Agent.Legacy
                 var i = s.LastIndexOf('\\');
                 return i >= 0 ? s.Substring(i + 1) : s;
             };
-            if (string.Equals(short_(ruleId), short_(target), StringComparison.OrdinalIgnoreCase)) return true;
+            if ((ruleId.IndexOf('\\') < 0 || target.IndexOf('\\') < 0)
+                && string.Equals(short_(ruleId), short_(target), StringComparison.OrdinalIgnoreCase)) return true;
             try
             {
                 var aSid = ToSid(ruleId);

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -38,6 +39,12 @@ namespace BelbeRio.Agent.Legacy.Tests
             Assert.Equal("FAIL:identity zorunlu.", LegacyJobRunner.Execute("ntfsAddAce", Payload(new { path })));
             Assert.Equal("FAIL:identity zorunlu.", LegacyJobRunner.Execute("ntfsRemoveAce", Payload(new { path })));
             Assert.Equal("Legacy ajan bu iş tipini desteklemiyor: shadowCopy", LegacyJobRunner.Execute("shadowCopy", "{}"));
+
+            // ntfsRemoveAce removes the rules whose account matches: a bare name matches any
+            // domain's account, a name with its domain only that domain's.
+            var matches = typeof(LegacyNtfsFolderJobs).GetMethod("IdentityMatches", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.True((bool)matches.Invoke(null, new object[] { @"DOMAIN\bob", "bob" }));
+            Assert.False((bool)matches.Invoke(null, new object[] { @"OTHER\bob", @"DOMAIN\bob" }));
         }
 
         [Fact]
